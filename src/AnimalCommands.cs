@@ -222,10 +222,10 @@ internal sealed class AnimalNetwork
         if (loadError != null) return "Saved animal state could not load: " + loadError + ". Repair the state file before changing forms.";
         if (args.Length == 1 && args[0].Equals("clearall", StringComparison.OrdinalIgnoreCase))
         {
-            FormRecord[] old = store.Records.Values.ToArray();
+            FormRecord[] released = store.Records.Values.ToArray();
             // If the save fails, the old records are restored and the exception rethrown, so the
             // caller's reply shows the save error.
-            store.Records.Clear(); try { store.Save(savePath); } catch { foreach (FormRecord r in old) store.Records[r.Account] = r; throw; }
+            store.Records.Clear(); try { store.Save(savePath); } catch { foreach (FormRecord r in released) store.Records[r.Account] = r; throw; }
             revision++; Publish(); Plugin.Instance.Audit("Admin " + Account(sender) + " released all animal forms.");
             return "All forced forms released.";
         }

@@ -50,7 +50,7 @@ public sealed class Plugin : BaseUnityPlugin
             // If any step fails, all patches are removed and Update and LateUpdate do nothing,
             // leaving the game unchanged.
             stopped = true;
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(Guid);
             Logger.LogError("Admin Animals disabled before use: " + e);
         }
     }
@@ -93,7 +93,7 @@ public sealed class Plugin : BaseUnityPlugin
                 character.GetComponent<ForcedBird>()?.End(false, true);
                 character.GetComponent<AnimalForm>()?.End(false);
             }
-        harmony?.UnpatchSelf();
+        harmony?.UnpatchAll(Guid);
         Instance = null;
     }
 
