@@ -72,6 +72,7 @@ internal sealed class ForcedBird : MonoBehaviour {
       if (Plugin.Instance.Network.Get(player)?.Tools!=true) player.m_eye.localPosition=new Vector3(oldEye.x,.65f,oldEye.z);
       // Clear the crouch toggle and auto-run so neither carries into bird mode.
       Crouch(player)=false; player.m_autoRun=false; PlayerController.SetTakeInputDelay(0f);
+      PrepareTakeoffInput(ZInput.GetButton("JoyJump"));
     }
     // Reveal feathers before hiding the human.
     modelRoot.SetActive(true); nextRenderScan = 0f; HidePlayer(); Puff(player.transform.position+Vector3.up*.5f);
