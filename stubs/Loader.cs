@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using UnityEngine;
 
@@ -29,7 +28,6 @@ namespace BepInEx
 
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
     }
 
@@ -68,7 +66,7 @@ namespace BepInEx.Bootstrap
         {
             BepInPlugin meta = type.GetCustomAttribute<BepInPlugin>();
             if (!ManagerObject) ManagerObject = new GameObject("BepInEx_Manager");
-            var info = new PluginInfo { Metadata = meta };
+            var info = new PluginInfo();
             PluginInfos[meta.GUID] = info;
             return info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(type);
         }
