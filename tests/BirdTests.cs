@@ -40,6 +40,11 @@ public class BirdTests : HostTest
         Assert.True(player.IsOnGround());
         Assert.Equal(100f, player.m_health);
         Assert.Contains("visible: Admin/AdminAnimals Bird Visual/landed/Body\n", Type("scene"));
+        Type("press Jump");
+        Type("release Jump", 100);
+        Assert.False(player.IsOnGround());
+        Type("look 0 -1 1", 150);
+        Assert.True(player.IsOnGround());
         Type("animalform Admin human", 2);
         Assert.Equal((0.4f, 1.8f, 0.9f), (player.GetCollider().radius, player.GetCollider().height, player.GetCollider().center.y));
         Assert.Contains("visible: Admin/Body, Admin/Hair, Admin/Beard\n", Type("scene"));

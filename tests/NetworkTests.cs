@@ -101,6 +101,11 @@ public class NetworkTests : HostTest
             client.StandardInput.WriteLine("scene");
             Pump(300, () => Client().Contains("map: Admin"));
             Assert.Contains("\n  visible: Bob/AdminAnimals wolf/Visual/Body\n", Client());
+            client.StandardInput.WriteLine("animalform Bob crow");
+            Pump(300, () => Program.Scene().Contains("visible: Bob/AdminAnimals Bird Visual/landed/Body"));
+            client.StandardInput.WriteLine("press Jump");
+            Pump(300, () => Program.Scene().Contains("visible: Bob/AdminAnimals Bird Visual/flying/Body"));
+            Assert.Contains("visible: Bob/AdminAnimals Bird Visual/flying/Body\n", Program.Scene());
         }
         finally
         {
