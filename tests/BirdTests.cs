@@ -51,6 +51,18 @@ public class BirdTests : HostTest
     }
 
     [Fact]
+    public void AJumpConfirmationHeldWhenTheBirdBeginsDoesNotLaunchIt()
+    {
+        Player player = Start();
+        Program.Line("press JoyJump");
+        Type("animalform Admin crow", 50);
+        Assert.True(player.IsOnGround());
+        Type("release JoyJump");
+        Type("press JoyJump", 50);
+        Assert.False(player.IsOnGround());
+    }
+
+    [Fact]
     public void FlightEnergyDrainsForcesALandingAtEmptyRefillsAndIsSavedWithTheCharacter()
     {
         Player player = TakeOff("1");

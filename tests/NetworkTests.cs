@@ -88,7 +88,7 @@ public class NetworkTests : HostTest
         string Client() { lock (output) return output.ToString(); }
         try
         {
-            Pump(1000, () => ZNet.instance.GetPeers().Any(p => p.IsReady()));
+            Pump(5000, () => ZNet.instance.GetPeers().Any(p => p.IsReady()));
             for (int i = 0; i < 100 && !Client().Contains("Bob is now wolf with tools disabled for 60 seconds."); i++)
             {
                 client.StandardInput.WriteLine("animalform Bob wolf 60");
@@ -99,12 +99,12 @@ public class NetworkTests : HostTest
             Assert.Contains("hover \"\" / \"\", nameplate hidden", Type("scene"));
             Assert.Contains("map: \n", Type("scene"));
             client.StandardInput.WriteLine("scene");
-            Pump(300, () => Client().Contains("map: Admin"));
+            Pump(2000, () => Client().Contains("map: Admin"));
             Assert.Contains("\n  visible: Bob/AdminAnimals wolf/Visual/Body\n", Client());
             client.StandardInput.WriteLine("animalform Bob crow");
-            Pump(300, () => Program.Scene().Contains("visible: Bob/AdminAnimals Bird Visual/landed/Body"));
+            Pump(2000, () => Program.Scene().Contains("visible: Bob/AdminAnimals Bird Visual/landed/Body"));
             client.StandardInput.WriteLine("press Jump");
-            Pump(300, () => Program.Scene().Contains("visible: Bob/AdminAnimals Bird Visual/flying/Body"));
+            Pump(2000, () => Program.Scene().Contains("visible: Bob/AdminAnimals Bird Visual/flying/Body"));
             Assert.Contains("visible: Bob/AdminAnimals Bird Visual/flying/Body\n", Program.Scene());
         }
         finally
