@@ -49,7 +49,6 @@ internal sealed class ForcedBird : MonoBehaviour {
     // rigidbodies and audio.
     flyingModel=CloneVisual(prefab.m_flyingModel); landedModel=prefab.m_singleModel ? flyingModel : CloneVisual(prefab.m_landedModel);
     animators=modelRoot.GetComponentsInChildren<Animator>(true);
-    animatorParameters=animators.Select(a=>a.parameters).ToArray();
     animal=Plugin.Instance.Network.Get(player)?.Animal; tools=Plugin.Instance.Network.Get(player)?.Tools==true;
     if (modelRoot.GetComponentsInChildren<Renderer>(true).Length==0) { Destroy(modelRoot); modelRoot=null; return false; }
     oldGravity=body.useGravity; oldCollision=body.collisionDetectionMode; oldEye=player.m_eye.localPosition; oldRadius=capsule.radius; oldHeight=capsule.height; oldCenter=capsule.center;
@@ -75,7 +74,8 @@ internal sealed class ForcedBird : MonoBehaviour {
       PrepareTakeoffInput(ZInput.GetButton("JoyJump"));
     }
     // Reveal feathers before hiding the human.
-    modelRoot.SetActive(true); nextRenderScan = 0f; HidePlayer(); Puff(player.transform.position+Vector3.up*.5f);
+    // Animators report their parameters only once active.
+    modelRoot.SetActive(true); animatorParameters=animators.Select(a=>a.parameters).ToArray(); nextRenderScan = 0f; HidePlayer(); Puff(player.transform.position+Vector3.up*.5f);
     return true;
   }
   private void HidePlayer() {

@@ -501,7 +501,9 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         public bool fireEvents = true;
-        public AnimatorControllerParameter[] parameters = new AnimatorControllerParameter[0];
+        internal AnimatorControllerParameter[] controller = new AnimatorControllerParameter[0];
+        // Like the engine's, an animator reports its controller's parameters only once its object is active.
+        public AnimatorControllerParameter[] parameters => gameObject.activeInHierarchy ? controller : new AnimatorControllerParameter[0];
         internal Dictionary<int, object> values = new();
         internal override void Copied() => values = new Dictionary<int, object>(values);
         public void SetFloat(int id, float value) => values[id] = value;

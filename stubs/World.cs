@@ -36,7 +36,7 @@ public static class World
             GameObject prefab = Prefab(scene, name, typeof(Character), typeof(BaseAI), typeof(ZNetView));
             prefab.GetComponent<BaseAI>().m_idleSound.m_effectPrefabs = new[] { Prefab(scene, "sfx_" + name.ToLowerInvariant() + "_idle", typeof(AudioSource)) };
             GameObject visual = Child(prefab, "Visual", typeof(Animator));
-            visual.GetComponent<Animator>().parameters = Parameters(AnimatorControllerParameterType.Float, "forward_speed", "sideway_speed", "speed")
+            visual.GetComponent<Animator>().controller = Parameters(AnimatorControllerParameterType.Float, "forward_speed", "sideway_speed", "speed")
                 .Concat(Parameters(AnimatorControllerParameterType.Bool, "onGround", "inWater", "flying", "dead", "alert", "sleeping")).ToArray();
             Child(visual, "Body", typeof(Renderer));
         }
@@ -45,7 +45,7 @@ public static class World
             var bird = Prefab(scene, name, typeof(RandomFlyingBird)).GetComponent<RandomFlyingBird>();
             bird.m_randomNoise.m_effectPrefabs = new[] { Prefab(scene, "sfx_" + name.ToLowerInvariant(), typeof(AudioSource)) };
             bird.m_flyingModel = Child(bird.gameObject, "flying", typeof(Animator));
-            bird.m_flyingModel.GetComponent<Animator>().parameters = Parameters(AnimatorControllerParameterType.Bool, "flying", "flapping");
+            bird.m_flyingModel.GetComponent<Animator>().controller = Parameters(AnimatorControllerParameterType.Bool, "flying", "flapping");
             Child(bird.m_flyingModel, "Body", typeof(Renderer));
             bird.m_singleModel = name == "Seagal";
             if (!bird.m_singleModel) Child(bird.m_landedModel = Child(bird.gameObject, "landed"), "Body", typeof(Renderer));

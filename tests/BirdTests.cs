@@ -28,6 +28,7 @@ public class BirdTests : HostTest
         Assert.False(player.IsOnGround());
         Type("look 0 1 0", 75);
         Assert.Contains("visible: Admin/AdminAnimals Bird Visual/flying/Body\n", Type("scene"));
+        Assert.Contains("animator Admin/AdminAnimals Bird Visual/flying: flying=True flapping=", Type("scene"));
         Assert.InRange(player.GetVelocity().normalized.y, 0.63f, 0.65f);
         Type("look 0 0 1", 100);
         Assert.InRange(player.GetVelocity().magnitude, 11.9f, 12.1f);
