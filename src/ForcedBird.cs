@@ -65,7 +65,7 @@ internal sealed class ForcedBird : MonoBehaviour {
       // the bottom is at 0; the bird capsule of 0.55 and 0.22 then gets centre y 0.275.
       float bottom=oldCenter.y-Mathf.Max(oldHeight,oldRadius*2)*.5f; capsule.center=new Vector3(oldCenter.x,bottom+Mathf.Max(capsule.height,capsule.radius*2)*.5f,oldCenter.z);
     }
-    airspeed=flying?4:0; sprinting=false; sprintInput=default;
+    airspeed=flying?BirdFlight.TakeoffSpeed:0; sprinting=false; sprintInput=default;
     if (player==Player.m_localPlayer) {
       body.collisionDetectionMode=CollisionDetectionMode.ContinuousDynamic;
       if (Plugin.Instance.Network.Get(player)?.Tools!=true) player.m_eye.localPosition=new Vector3(oldEye.x,.65f,oldEye.z);
@@ -148,10 +148,10 @@ internal sealed class ForcedBird : MonoBehaviour {
     // Reset fall tracking so flight never causes fall damage.
     AirAltitude(player)=player.transform.position.y; FallTimer(player)=0;
     // The launch starts at 4 m/s, angled upward. m_lastGroundTouch is set to 1.
-    if (takeoff) { takeoff=false; flying=true; launchedAt=Time.time; airspeed=4; direction=(player.transform.forward+Vector3.up*.65f).normalized; GroundTouch(player)=1; }
+    if (takeoff) { takeoff=false; flying=true; launchedAt=Time.time; airspeed=BirdFlight.TakeoffSpeed; direction=(player.transform.forward+Vector3.up*.65f).normalized; GroundTouch(player)=1; }
     if (!flying && Time.time>=settlingUntil && !player.IsOnGround()) {
       // Stepping off a ledge resumes flight.
-      flying=true; launchedAt=Time.time-1; direction=player.transform.forward; airspeed=4;
+      flying=true; launchedAt=Time.time-1; direction=player.transform.forward; airspeed=BirdFlight.TakeoffSpeed;
     }
     if (flying && BirdFlight.CanLand(Time.time-launchedAt,player.IsOnGround(),direction.y,landing)) {
       flying=false; airspeed=0; landing=false; body.useGravity=true;
@@ -168,11 +168,11 @@ internal sealed class ForcedBird : MonoBehaviour {
     // For the first 0.35 s the bird always climbs, whatever the look direction.
     if (Time.time-launchedAt<.35f) wanted=(horizontal.normalized+Vector3.up*.65f).normalized;
     // The heading turns at most 100 degrees per second.
-    direction=Vector3.RotateTowards(direction,wanted,Mathf.Deg2Rad*100*dt,1).normalized;
+    direction=Vector3.RotateTowards(direction,wanted,Mathf.Deg2Rad*BirdFlight.TurnDegrees*dt,1).normalized;
     airspeed=BirdFlight.StepSpeed(airspeed,direction.y,sprinting,dt);
     float stepDistance=airspeed*dt;
     // Sweep ahead; touching a shallow surface while descending ends the flight.
-    bool obstacle=body.SweepTest(direction,out RaycastHit hit,stepDistance+.04f,QueryTriggerInteraction.Ignore);
+    bool obstacle=body.SweepTest(direction,out RaycastHit hit,stepDistance+BirdFlight.Skin,QueryTriggerInteraction.Ignore);
     // A normal with y above 0.55 is a slope flatter than about 57 degrees. The 0.45 s guard stops
     // the takeoff from touching down on its own launch ground.
     if (obstacle&&hit.normal.y>.55f&&direction.y<0&&Time.time-launchedAt>.45f) {
@@ -284,8 +284,8 @@ internal sealed class ForcedBird : MonoBehaviour {
     // while the system plays.
     var particles=burst.AddComponent<ParticleSystem>(); particles.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);
     var renderer=particles.GetComponent<ParticleSystemRenderer>(); renderer.sharedMaterial=ravenRenderer.sharedMaterial;
-    // The particle lifetime reuses BirdHeight, so particles live 0.55 s.
-    var main=particles.main; main.loop=false; main.duration=.3f; main.startLifetime=BirdHeight; main.startSpeed=.35f;
+    // Particles live 0.55 s.
+    var main=particles.main; main.loop=false; main.duration=.3f; main.startLifetime=.55f; main.startSpeed=.35f;
     main.startSize=.06f; main.startColor=new Color(.65f,.68f,.72f,.3f); main.simulationSpace=ParticleSystemSimulationSpace.World; main.maxParticles=12;
     var emission=particles.emission; emission.rateOverTime=0; emission.SetBursts(new[]{new ParticleSystem.Burst(0,9)});
     var shape=particles.shape; shape.shapeType=ParticleSystemShapeType.Sphere; shape.radius=.3f;
