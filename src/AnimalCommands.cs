@@ -30,7 +30,7 @@ internal sealed class AnimalNetwork
     internal bool Ready => ready;
 
     internal FormRecord Get(Character c) =>
-        c && c is Player id && visible.TryGetValue(id.GetZDOID(), out FormRecord r) ? r : null;
+        c && c is Player player && visible.TryGetValue(player.GetZDOID(), out FormRecord r) ? r : null;
     internal bool Locked(Character c) => Get(c) is not null;
     internal bool Restricted(Character c) => Get(c)?.Tools == false;
     internal bool IsBird(Character c)
@@ -324,10 +324,10 @@ internal sealed class AnimalNetwork
             var next = new Dictionary<ZDOID, FormRecord>();
             for (int i = 0; i < count; i++)
             {
-                ZDOID id = packet.ReadZDOID(); string animal = packet.ReadString(); bool temp = packet.ReadBool(); long expires = packet.ReadLong();
+                ZDOID id = packet.ReadZDOID(); string animal = packet.ReadString(); bool tools = packet.ReadBool(); long expires = packet.ReadLong();
                 // Zero or unknown body IDs, unknown animals, negative expiry times and duplicate
                 // bodies all reject the whole snapshot, leaving the last good one in place.
-                if (id == ZDOID.None || Animals.Find(animal) == null || expires < 0 || !next.TryAdd(id, new FormRecord { Animal = animal, Tools = temp, ExpiresUtcTicks = expires })) throw new InvalidDataException("Invalid form state.");
+                if (id == ZDOID.None || Animals.Find(animal) == null || expires < 0 || !next.TryAdd(id, new FormRecord { Animal = animal, Tools = tools, ExpiresUtcTicks = expires })) throw new InvalidDataException("Invalid form state.");
             }
             if (packet.GetPos() != packet.Size()) throw new InvalidDataException("Trailing snapshot data.");
             // State is replaced only after the whole packet has been read, so a bad snapshot never

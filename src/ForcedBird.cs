@@ -41,7 +41,7 @@ internal sealed class ForcedBird : MonoBehaviour {
   internal static ForcedBird For(Player p){var f=p.GetComponent<ForcedBird>();return f?f:p.gameObject.AddComponent<ForcedBird>();}
   private RandomFlyingBird Prefab() { if (!ZNetScene.instance) return null; var prefab = Animals.Find(Plugin.Instance.Network.Get(player)?.Animal)?.GetPrefab(); return prefab && prefab.TryGetComponent(out RandomFlyingBird bird) && bird.m_flyingModel && (bird.m_singleModel || bird.m_landedModel) ? bird : null; }
   private void Awake() { player=GetComponent<Player>(); body=GetComponent<Rigidbody>(); capsule=player.GetCollider(); controller=GetComponent<PlayerController>(); }
-  private GameObject CloneVisual(GameObject source) { var copy=Instantiate(source,modelRoot.transform,false); foreach(var behavior in copy.GetComponentsInChildren<MonoBehaviour>(true)) DestroyImmediate(behavior); foreach(var col in copy.GetComponentsInChildren<Collider>(true)) DestroyImmediate(col); foreach(var joint in copy.GetComponentsInChildren<Rigidbody>(true)) DestroyImmediate(joint); foreach(var audio in copy.GetComponentsInChildren<AudioSource>(true)) DestroyImmediate(audio); copy.SetActive(true); return copy; }
+  private GameObject CloneVisual(GameObject source) { var copy=Instantiate(source,modelRoot.transform,false); foreach(var behavior in copy.GetComponentsInChildren<MonoBehaviour>(true)) DestroyImmediate(behavior); foreach(var col in copy.GetComponentsInChildren<Collider>(true)) DestroyImmediate(col); foreach(var rigidbody in copy.GetComponentsInChildren<Rigidbody>(true)) DestroyImmediate(rigidbody); foreach(var audio in copy.GetComponentsInChildren<AudioSource>(true)) DestroyImmediate(audio); copy.SetActive(true); return copy; }
   private bool Begin() {
     var prefab=Prefab(); if (!prefab || !body || !capsule) return false;
     modelRoot=new GameObject("AdminAnimals Bird Visual"); modelRoot.SetActive(false); modelRoot.transform.SetParent(transform,false);
@@ -226,10 +226,10 @@ internal sealed class ForcedBird : MonoBehaviour {
     // straight up at 0.5, 1, 1.5 and 2 m.
     for (int i=0;i<12;i++) {
       float angle=i*Mathf.PI*.25f;
-      var direction=i<8?new Vector3(Mathf.Cos(angle)*.75f,.5f,Mathf.Sin(angle)*.75f):Vector3.up*((i-7)*.5f);
-      safe=body.position+direction;
+      var offset=i<8?new Vector3(Mathf.Cos(angle)*.75f,.5f,Mathf.Sin(angle)*.75f):Vector3.up*((i-7)*.5f);
+      safe=body.position+offset;
       // The sweep makes sure the move does not pass through a wall to reach the free spot.
-      if (HumanFits(safe) && !body.SweepTest(direction.normalized,out _,direction.magnitude,QueryTriggerInteraction.Ignore)) return true;
+      if (HumanFits(safe) && !body.SweepTest(offset.normalized,out _,offset.magnitude,QueryTriggerInteraction.Ignore)) return true;
     }
     return false;
   }

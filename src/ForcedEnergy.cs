@@ -51,12 +51,12 @@ internal sealed class ForcedEnergy
     {
         Bind(player);
         if (current == null || player.IsDead() || player.InIntro() || player.InCutscene() || player.IsTeleporting()) return;
-        var active = player.GetComponent<ForcedBird>();
-        var flying = ForcedBird.IsActive(player) && active && active.InFlight;
-        current.Step(dt, flying, flying && active.IsSprinting, Plugin.Instance.DrainMultiplier.Value);
+        var bird = player.GetComponent<ForcedBird>();
+        var flying = ForcedBird.IsActive(player) && bird && bird.InFlight;
+        current.Step(dt, flying, flying && bird.IsSprinting, Plugin.Instance.DrainMultiplier.Value);
         // Once energy hits zero in flight the bird is forced down; CanFly then stays false until
         // it recharges above zero.
-        if (flying && current.Value <= 0.0) active.ForceLanding();
+        if (flying && current.Value <= 0.0) bird.ForceLanding();
     }
 
     private static RectTransform Rect(string name, Transform parent, Vector2 position, Vector2 size)
