@@ -43,7 +43,7 @@ public sealed class Plugin : BaseUnityPlugin
             Birds.Install(harmony);
             VerifyPatches();
             Commands.Register();
-            Logger.LogInfo("Admin Animals 0.1.1 loaded. Commands: animalform, animalplay, animalsound.");
+            Logger.LogInfo("Admin Animals " + Version + " loaded. Commands: animalform, animalplay, animalsound.");
         }
         catch (Exception e)
         {
