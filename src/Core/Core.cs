@@ -69,7 +69,7 @@ namespace AdminAnimals.Core
         {
             // Landing needs more than 0.45 s in the air plus ground contact, and then either a
             // landing request or a heading below 0.12.
-            return airborneFor > 0.45f & contact && (landing || verticalHeading < 0.12f);
+            return airborneFor > 0.45f && contact && (landing || verticalHeading < 0.12f);
         }
 
         private static bool Finite(float value)
